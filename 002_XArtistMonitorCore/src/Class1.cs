@@ -1,0 +1,8 @@
+namespace XArtistMonitor.Core;
+
+/// <summary>
+/// Holds no members.
+/// </summary>
+public class Class1
+{
+}

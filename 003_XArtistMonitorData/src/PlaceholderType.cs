@@ -1,0 +1,8 @@
+namespace XArtistMonitor.Data;
+
+/// <summary>
+/// Declares no members.
+/// </summary>
+public class PlaceholderType
+{
+}
