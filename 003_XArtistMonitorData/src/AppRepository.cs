@@ -93,24 +93,19 @@ ORDER BY
                 // DateTimeOffset.Parse accepts with the invariant culture.
                 records.Add(new DownloadQueueRecord
                 {
-                    DownloadQueueId = reader.GetString(0),
+                    QueueId = reader.GetString(0),
                     ArtistId = reader.IsDBNull(1) ? null : reader.GetString(1),
                     PostId = reader.IsDBNull(2) ? null : reader.GetString(2),
                     MediaId = reader.IsDBNull(3) ? null : reader.GetString(3),
-                    FinalImageUrl = reader.GetString(4),
-                    SuggestedFileName = reader.GetString(5),
-                    SuggestedOutputPath = reader.IsDBNull(6) ? null : reader.GetString(6),
-                    DownloadStatus = reader.GetString(7),
-                    DownloadedFilePath = reader.IsDBNull(8) ? null : reader.GetString(8),
-                    FileHash = reader.IsDBNull(9) ? null : reader.GetString(9),
-                    FileSizeBytes = reader.IsDBNull(10) ? null : reader.GetInt64(10),
-                    Width = reader.IsDBNull(11) ? null : reader.GetInt32(11),
-                    Height = reader.IsDBNull(12) ? null : reader.GetInt32(12),
+                    DownloadUrl = reader.GetString(4),
+                    DisplayName = reader.GetString(5),
+                    TargetRelativePath = reader.IsDBNull(6) ? null : reader.GetString(6),
+                    Status = DbEnumMapper.ParseDownloadStatus(reader.GetString(7)),
+                    TargetLocalPath = reader.IsDBNull(8) ? null : reader.GetString(8),
                     ErrorMessage = reader.IsDBNull(13) ? null : reader.GetString(13),
-                    RetryCount = reader.GetInt32(14),
-                    LastAttemptedAt = reader.IsDBNull(15) ? null : DateTimeOffset.Parse(reader.GetString(15), CultureInfo.InvariantCulture),
-                    CreatedAt = DateTimeOffset.Parse(reader.GetString(16), CultureInfo.InvariantCulture),
-                    UpdatedAt = DateTimeOffset.Parse(reader.GetString(17), CultureInfo.InvariantCulture)
+                    Retries = reader.GetInt32(14),
+                    StartedAt = reader.IsDBNull(15) ? null : DateTimeOffset.Parse(reader.GetString(15), CultureInfo.InvariantCulture),
+                    QueuedAt = DateTimeOffset.Parse(reader.GetString(16), CultureInfo.InvariantCulture)
                 });
             }
 

@@ -151,7 +151,7 @@ WHERE artist_id = @artist_id;";
 
             var posts = await LoadPostsForArtistAsync(connection, artistId, cancellationToken).ConfigureAwait(false);
             var media = await LoadMediaForArtistAsync(connection, artistId, cancellationToken).ConfigureAwait(false);
-            var queue = await LoadQueueForArtistAsync(connection, artistId, cancellationToken).ConfigureAwait(false);
+            var queue = await GetRecentDownloadQueueAsync(connection, artistId, cancellationToken).ConfigureAwait(false);
             var events = await LoadEventsForArtistAsync(connection, artistId, cancellationToken).ConfigureAwait(false);
 
             return new ArtistDetailRecord

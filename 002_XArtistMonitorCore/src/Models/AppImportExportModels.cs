@@ -6,7 +6,7 @@ namespace XArtistMonitor.Core.Models;
 /// Snapshot of an extension export read from SourcePath; RawJson keeps the whole source text, and
 /// "{}" means nothing was kept, not a failed read.
 /// </summary>
-public sealed record ExtensionImportDocument
+public sealed record ExtensionExportDocument
 {
     public string SourcePath { get; init; } = string.Empty;
     /// <summary>
