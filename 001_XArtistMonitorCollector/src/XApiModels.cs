@@ -29,3 +29,38 @@ public sealed record CollectorResult
     public int TweetTextCount { get; init; }
     public IReadOnlyList<string> Warnings { get; init; } = [];
 }
+
+/// <summary>
+/// One post as read from a network reply, with the media found under it.
+/// </summary>
+public sealed record CollectedPostSnapshot
+{
+    public string PostId { get; init; } = string.Empty;
+    public string? PostUrl { get; init; }
+    public DateTimeOffset? CreatedAt { get; init; }
+    public string? Text { get; init; }
+    public bool IsPinned { get; init; }
+    public string? ReplyOrRepostHint { get; init; }
+    public string? MetricsText { get; init; }
+    public string? RawText { get; init; }
+    public IReadOnlyList<CollectedMediaSnapshot> Media { get; init; } = [];
+}
+
+/// <summary>
+/// One photo or video as read from a network reply or from the page.
+/// </summary>
+public sealed record CollectedMediaSnapshot
+{
+    public string MediaId { get; init; } = string.Empty;
+    public string? MediaKey { get; init; }
+    public string Url { get; init; } = string.Empty;
+    public string Type { get; init; } = "photo";
+    public string? AltText { get; init; }
+    public string? ThumbnailUrl { get; init; }
+    public bool IsVideo { get; init; }
+    public bool VideoPreviewDetected { get; init; }
+    public int? Width { get; init; }
+    public int? Height { get; init; }
+    public int? DurationMs { get; init; }
+    public string? RawJson { get; init; }
+}
