@@ -89,7 +89,7 @@ public class CollectorTests(XStandInFixture standIn) : IClassFixture<XStandInFix
                 ("1002", "https://video.twimg.com/ext_tw_video/1002/pu/vid/1280x720/high.mp4", MediaType.Video),
                 ("1001", "https://pbs.twimg.com/media/p1001.jpg", MediaType.Image)
             },
-            result.MediaItems.Select(m => (m.PostId, m.MediaUrl!, m.MediaType)).OrderByDescending(m => m.PostId).ThenBy(m => m.MediaUrl));
+            result.MediaItems.Select(m => (m.PostId, MediaUrl: m.MediaUrl!, m.MediaType)).OrderByDescending(m => m.PostId).ThenBy(m => m.MediaUrl));
         Assert.All(result.MediaItems, m => Assert.False(string.IsNullOrEmpty(m.MediaKey)));
         await Task.Delay(100);
         Assert.Equal(5, reports.Max(r => r.PostCount));
