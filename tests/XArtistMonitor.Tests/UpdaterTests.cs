@@ -1,3 +1,5 @@
+// Updater tests. ReleaseSiteHandler below is the stand-in for the release site: the HttpClient handed to
+// UpdateService and ManifestClient answers from manifest and installer files the tests write.
 using System.Net;
 using System.Security.Cryptography;
 using XArtistMonitor.Core.Enums;
