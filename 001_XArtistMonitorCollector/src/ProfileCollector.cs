@@ -82,7 +82,13 @@ public sealed class ProfileCollector
                 }
             }
 
-            var warnings = parses.SelectMany(parse => parse.Result.Warnings).ToList();
+            Task<CollectedResponseSnapshot>[] replies;
+            lock (parses)
+            {
+                replies = parses.ToArray();
+            }
+
+            var warnings = (await Task.WhenAll(replies).ConfigureAwait(false)).SelectMany(reply => reply.Warnings).ToList();
             var postRecords = new List<PostRecord>();
             var mediaRecords = new List<MediaItemRecord>();
             foreach (var post in posts.Values.OrderByDescending(p => p.CreatedAt ?? DateTimeOffset.MinValue))

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.Data.Sqlite;
 using XArtistMonitor.Core.Enums;
 using XArtistMonitor.Core.Models;
@@ -39,7 +40,7 @@ public sealed partial class AppRepository
         => (await ExecuteScalarAsync(connection, sql, cancellationToken).ConfigureAwait(false))?.ToString();
 
     private static async Task<DateTimeOffset?> ExecuteScalarDateTimeOffsetAsync(SqliteConnection connection, string sql, CancellationToken cancellationToken)
-        => DateTimeOffset.TryParse(await ExecuteScalarStringAsync(connection, sql, cancellationToken).ConfigureAwait(false), out var value) ? value : null;
+        => DateTimeOffset.TryParse(await ExecuteScalarStringAsync(connection, sql, cancellationToken).ConfigureAwait(false), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var value) ? value : null;
 
     /// <summary>
     /// Reads the column order of GetArtistsAsync.
