@@ -37,11 +37,22 @@ public sealed class ProfileCollector
             }
         }
 
+        async Task<CollectedResponseSnapshot[]> RepliesAsync()
+        {
+            Task<CollectedResponseSnapshot>[] pending;
+            lock (parses)
+            {
+                pending = parses.ToArray();
+            }
+
+            return await Task.WhenAll(pending).ConfigureAwait(false);
+        }
+
         page.Response += OnResponse;
         try
         {
             await page.GotoAsync($"https://x.com/{Uri.EscapeDataString(handle)}", new PageGotoOptions { WaitUntil = WaitUntilState.NetworkIdle }).ConfigureAwait(false);
-            var posts = await MergeParsedAsync(parses).ConfigureAwait(false);
+            var posts = MergeParsed(await RepliesAsync().ConfigureAwait(false));
             progress?.Report(new CollectorProgress(handle, posts.Count, posts.Values.Sum(p => p.Media.Count)));
 
             // Scrolls while each scroll brings a timeline reply with posts not seen before.
@@ -61,7 +72,7 @@ public sealed class ProfileCollector
                     break;
                 }
 
-                posts = await MergeParsedAsync(parses).ConfigureAwait(false);
+                posts = MergeParsed(await RepliesAsync().ConfigureAwait(false));
                 progress?.Report(new CollectorProgress(handle, posts.Count, posts.Values.Sum(p => p.Media.Count)));
                 if (posts.Count == before)
                 {
@@ -82,13 +93,7 @@ public sealed class ProfileCollector
                 }
             }
 
-            Task<CollectedResponseSnapshot>[] replies;
-            lock (parses)
-            {
-                replies = parses.ToArray();
-            }
-
-            var warnings = (await Task.WhenAll(replies).ConfigureAwait(false)).SelectMany(reply => reply.Warnings).ToList();
+            var warnings = (await RepliesAsync().ConfigureAwait(false)).SelectMany(reply => reply.Warnings).ToList();
             var postRecords = new List<PostRecord>();
             var mediaRecords = new List<MediaItemRecord>();
             foreach (var post in posts.Values.OrderByDescending(p => p.CreatedAt ?? DateTimeOffset.MinValue))
@@ -136,16 +141,10 @@ public sealed class ProfileCollector
     /// fields and all its media; media without a URL (objects that only looked like media) and
     /// media on no post are dropped.
     /// </summary>
-    private static async Task<Dictionary<string, CollectedPostSnapshot>> MergeParsedAsync(List<Task<CollectedResponseSnapshot>> parses)
+    private static Dictionary<string, CollectedPostSnapshot> MergeParsed(IEnumerable<CollectedResponseSnapshot> replies)
     {
-        Task<CollectedResponseSnapshot>[] pending;
-        lock (parses)
-        {
-            pending = parses.ToArray();
-        }
-
         var posts = new Dictionary<string, CollectedPostSnapshot>(StringComparer.OrdinalIgnoreCase);
-        foreach (var snapshot in await Task.WhenAll(pending).ConfigureAwait(false))
+        foreach (var snapshot in replies)
         {
             foreach (var post in snapshot.Posts)
             {

@@ -199,19 +199,7 @@ LIMIT 50;
         await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
         while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
         {
-            events.Add(new AppEventRecord
-            {
-                EventId = reader.GetString(0),
-                EventType = reader.GetString(1),
-                Severity = reader.GetString(2),
-                Title = reader.GetString(3),
-                Detail = reader.GetNullableString(4),
-                RelatedArtistId = reader.GetNullableString(5),
-                RelatedPostId = reader.GetNullableString(6),
-                RelatedMediaId = reader.GetNullableString(7),
-                RelatedRunId = reader.GetNullableString(8),
-                CreatedAt = reader.GetNullableDateTimeOffset(9) ?? DateTimeOffset.UtcNow
-            });
+            events.Add(ReadAppEvent(reader));
         }
 
         return events;

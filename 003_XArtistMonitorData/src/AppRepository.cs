@@ -166,24 +166,29 @@ LIMIT @limit;
             while (await reader.ReadAsync(cancellationToken))
             {
                 // Only columns 4 to 8 may be NULL. Any other NULL column makes this read throw.
-                rows.Add(new AppEventRecord
-                {
-                    EventId = reader.GetString(0),
-                    EventType = reader.GetString(1),
-                    Severity = reader.GetString(2),
-                    Title = reader.GetString(3),
-                    Detail = reader.IsDBNull(4) ? null : reader.GetString(4),
-                    RelatedArtistId = reader.IsDBNull(5) ? null : reader.GetString(5),
-                    RelatedPostId = reader.IsDBNull(6) ? null : reader.GetString(6),
-                    RelatedMediaId = reader.IsDBNull(7) ? null : reader.GetString(7),
-                    RelatedRunId = reader.IsDBNull(8) ? null : reader.GetString(8),
-                    CreatedAt = DateTimeOffset.Parse(reader.GetString(9), CultureInfo.InvariantCulture)
-                });
+                rows.Add(ReadAppEvent(reader));
             }
 
             return rows;
         }, cancellationToken).ConfigureAwait(false);
     }
+
+    /// <summary>
+    /// Reads the column order of GetEventsAsync.
+    /// </summary>
+    private static AppEventRecord ReadAppEvent(SqliteDataReader reader) => new()
+    {
+        EventId = reader.GetString(0),
+        EventType = reader.GetString(1),
+        Severity = reader.GetString(2),
+        Title = reader.GetString(3),
+        Detail = reader.IsDBNull(4) ? null : reader.GetString(4),
+        RelatedArtistId = reader.IsDBNull(5) ? null : reader.GetString(5),
+        RelatedPostId = reader.IsDBNull(6) ? null : reader.GetString(6),
+        RelatedMediaId = reader.IsDBNull(7) ? null : reader.GetString(7),
+        RelatedRunId = reader.IsDBNull(8) ? null : reader.GetString(8),
+        CreatedAt = DateTimeOffset.Parse(reader.GetString(9), CultureInfo.InvariantCulture)
+    };
 
     /// <summary>
     /// ORDER BY rowid gives the profiles in insertion order. The upsert below updates a matching
