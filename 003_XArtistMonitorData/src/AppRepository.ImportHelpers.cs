@@ -177,7 +177,8 @@ VALUES(
   @root_id, 'extension_import', @folder_name, @folder_name, @absolute_path, 'ok', 0,
   1, 0, @now, @now
 )
-ON CONFLICT(absolute_path) DO UPDATE SET updated_at = excluded.updated_at;
+ON CONFLICT(absolute_path) DO UPDATE SET updated_at = excluded.updated_at
+ON CONFLICT(root_id) DO NOTHING;
 """,
             ("@root_id", StableId("storage_root", rootPath)),
             ("@folder_name", string.IsNullOrWhiteSpace(folderName) ? rootPath : folderName),

@@ -1,4 +1,5 @@
 using XArtistMonitor.Core.Models;
+using XArtistMonitor.Storage;
 
 namespace XArtistMonitor.Tests;
 
@@ -31,6 +32,8 @@ public class ImportTests
 
         var first = await database.Repository.ImportDownloaderReportAsync(Report(), "/exports/report.json", CancellationToken.None);
         await database.ExecAsync("UPDATE artists SET display_name = 'Renamed by user', is_pinned = 1 WHERE screen_name_lower = 'alice';");
+        var moved = Path.Combine(database.Folder, "Moved", "X-Media-Saver");
+        await new StorageRootService(database.Repository, new PathSignatureService()).UpdateRootPathAsync((string)(await database.ScalarAsync("SELECT root_id FROM storage_roots;"))!, moved);
         var second = await database.Repository.ImportDownloaderReportAsync(Report() with { Users = new Dictionary<string, ExtensionUserRecord> { ["alice"] = new() { ScreenName = "alice" } } }, "/exports/report.json", CancellationToken.None);
 
         Assert.Equal((6, 5), (first, second));
@@ -46,7 +49,7 @@ public class ImportTests
         Assert.Equal(1L, await database.CountAsync("extension_folders"));
         Assert.Equal(2L, await database.CountAsync("import_log", "status = 'success'"));
         Assert.Equal(6L, await database.CountAsync("import_raw_snapshots"));
-        Assert.Equal("/media/X-Media-Saver", await database.ScalarAsync("SELECT absolute_path FROM storage_roots WHERE is_active = 0 AND folder_name = 'X-Media-Saver';"));
+        Assert.Equal(moved, await database.ScalarAsync("SELECT absolute_path FROM storage_roots WHERE is_active = 0 AND folder_name = 'X-Media-Saver';"));
         Assert.Equal(1L, await database.CountAsync("storage_roots"));
     }
 
