@@ -503,11 +503,14 @@ public sealed class MediaResponseParser
 
     /// <summary>
     /// Any object carrying one of these keys is treated as a post, including wrappers holding
-    /// "tweet_results". Such wrappers are only kept if they also carry an id.
+    /// "tweet_results". Such wrappers are only kept if they also carry an id. A user object, such
+    /// as a post's author, carries a legacy block and an id too, and is no post.
     /// </summary>
     private static bool IsTweetLikeObject(JsonElement element)
     {
         return element.ValueKind == JsonValueKind.Object &&
+               !string.Equals(GetFirstString(element, "__typename"), "User", StringComparison.OrdinalIgnoreCase) &&
+               !TryGetString(element, out _, "legacy", "screen_name") &&
                HasAnyProperty(
                    element,
                    "legacy",
@@ -520,8 +523,8 @@ public sealed class MediaResponseParser
     }
 
     /// <summary>
-    /// The check is loose: any object with a "type" property qualifies, so non-media objects can
-    /// pass. They yield media with an empty or non-media URL unless filtered elsewhere.
+    /// A "type" key alone does not qualify: timeline instructions and context objects carry one
+    /// too, and are no media.
     /// </summary>
     private static bool IsMediaLikeObject(JsonElement element)
     {
@@ -532,8 +535,7 @@ public sealed class MediaResponseParser
                    "media_url",
                    "video_info",
                    "media_key",
-                   "media_id_string",
-                   "type");
+                   "media_id_string");
     }
 
     private static bool IsProfileImageUrl(string? value)

@@ -62,6 +62,23 @@ public class MediaResponseParserTests
     }
 
     [Fact]
+    public async Task ParseResponseAsync_TakesNeitherTimelineObjectsAsMediaNorTheAuthorAsAPost()
+    {
+        var body = """
+{ "instructions": [ { "type": "TimelineAddEntries", "entries": [ { "content": { "itemContent": { "socialContext": { "type": "TimelineGeneralContext", "text": "Pinned" },
+  "tweet_results": { "result": { "__typename": "Tweet", "rest_id": "9",
+    "core": { "user_results": { "result": { "__typename": "User", "rest_id": "42", "legacy": { "screen_name": "alice", "name": "Alice", "created_at": "Sat Jan 03 10:00:00 +0000 2026" } } } },
+    "legacy": { "full_text": "hello", "extended_entities": { "media": [
+      { "media_key": "3_A", "type": "photo", "media_url_https": "https://pbs.twimg.com/media/a.jpg" } ] } } } } } } } ] } ] }
+""";
+
+        var snapshot = await _parser.ParseResponseAsync(FakeResponse.Create(TimelineUrl, body));
+
+        Assert.Equal("9", Assert.Single(snapshot.Posts).PostId);
+        Assert.Equal("https://pbs.twimg.com/media/a.jpg", Assert.Single(snapshot.Media).Url);
+    }
+
+    [Fact]
     public async Task ParseResponseAsync_PicksTheHighestMp4VariantAndKeepsTheStillAsThumbnail()
     {
         var body = """
