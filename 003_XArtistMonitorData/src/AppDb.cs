@@ -42,20 +42,29 @@ public sealed class AppDb
         };
 
         SqliteConnection connection = new(builder.ToString());
-        await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
 
-        await using SqliteCommand pragma = connection.CreateCommand();
-        // foreign_keys is a per-connection setting in SQLite and starts off, so it must be set on
-        // every connection opened here. WAL mode is stored in the file, and with it NORMAL sync is
-        // durable enough while allowing readers alongside a writer.
-        pragma.CommandText = """
-            PRAGMA foreign_keys = ON;
-            PRAGMA journal_mode = WAL;
-            PRAGMA synchronous = NORMAL;
-            PRAGMA temp_store = MEMORY;
-            """;
-        await pragma.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+            await using SqliteCommand pragma = connection.CreateCommand();
+            // foreign_keys is a per-connection setting in SQLite and starts off, so it must be set on
+            // every connection opened here. WAL mode is stored in the file, and with it NORMAL sync is
+            // durable enough while allowing readers alongside a writer.
+            pragma.CommandText = """
+                PRAGMA foreign_keys = ON;
+                PRAGMA journal_mode = WAL;
+                PRAGMA synchronous = NORMAL;
+                PRAGMA temp_store = MEMORY;
+                """;
+            await pragma.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
 
-        return connection;
+            return connection;
+        }
+        catch
+        {
+            // No caller gets a connection that failed here, so it is disposed before the error goes on.
+            await connection.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
     }
 }

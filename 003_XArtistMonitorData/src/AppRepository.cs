@@ -423,9 +423,9 @@ ON CONFLICT(screen_name_lower) DO UPDATE SET
                         if (!string.IsNullOrWhiteSpace(screenName))
                         {
                             artistId = StableId("artist", screenName);
-                            // This minimal upsert changes only profile_url and updated_at on an
-                            // existing artist, so display name, status and notes imported earlier
-                            // in this run are kept.
+                            // This minimal upsert changes only updated_at on an existing artist, and
+                            // profile_url only where it has none, so display name, status, notes
+                            // and profile link imported earlier in this run are kept.
                             await connection.ExecuteNonQueryAsync(
 """
 INSERT INTO followed_artists(
@@ -437,7 +437,7 @@ VALUES(
   NULL, NULL, 'active', NULL, @created_at, @updated_at
 )
 ON CONFLICT(screen_name_lower) DO UPDATE SET
-  profile_url = excluded.profile_url,
+  profile_url = COALESCE(followed_artists.profile_url, excluded.profile_url),
   updated_at = excluded.updated_at;
 """,
                                 cancellationToken,
@@ -447,6 +447,13 @@ ON CONFLICT(screen_name_lower) DO UPDATE SET
                                 ("@profile_url", item.PhotoUrl),
                                 ("@created_at", startedAt.ToString("O")),
                                 ("@updated_at", startedAt.ToString("O")));
+
+                            // A known artist keeps its stored id, which the post and media rows
+                            // below must refer to.
+                            await using var find = connection.CreateCommand();
+                            find.CommandText = "SELECT artist_id FROM followed_artists WHERE screen_name_lower = @screen_name_lower;";
+                            find.Parameters.AddWithValue("@screen_name_lower", screenName.ToLowerInvariant());
+                            artistId = (string?)await find.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false);
                         }
                     }
 

@@ -254,7 +254,23 @@ public sealed class DatabaseMaintenanceService
 
             if (string.Equals(pending.Operation, RestoreOperation, StringComparison.OrdinalIgnoreCase))
             {
-                CopyDatabaseFiles(pending.StagedRestorePath!, databasePath, overwrite: true);
+                try
+                {
+                    CopyDatabaseFiles(pending.StagedRestorePath!, databasePath, overwrite: true);
+                }
+                catch
+                {
+                    // A copy that fails part-way is dropped and the live files are put back, so
+                    // startup goes on with the database it had.
+                    foreach (var suffix in new[] { string.Empty, "-wal", "-shm" })
+                    {
+                        File.Delete(databasePath + suffix);
+                    }
+
+                    MoveDatabaseFilesToDirectory(Path.Combine(preApplyBackupDirectory, Path.GetFileName(databasePath)), Path.GetDirectoryName(Path.GetFullPath(databasePath))!);
+                    throw;
+                }
+
                 WriteStartupStatus(statusPath, "restore_applied", pending.BackupPath);
             }
             else if (string.Equals(pending.Operation, ResetOperation, StringComparison.OrdinalIgnoreCase))

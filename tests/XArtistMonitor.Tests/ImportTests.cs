@@ -85,7 +85,8 @@ public class ImportTests
             new() { ArtistId = "fa1", PhotoUrl = "https://x.com/alice/status/1", ImageUrl = "https://pbs.twimg.com/media/one?format=png&name=orig", ThumbnailUrl = "https://pbs.twimg.com/media/one?name=thumb", CreatedAt = "2026-02-01T09:00:00Z", FirstSeenAt = "2026-02-01T09:00:00Z" },
             new() { PhotoUrl = "https://x.com/dave/status/2", MediaUrl = "https://video.twimg.com/two.mp4", CreatedAt = "2026-02-01T10:00:00Z" },
             new() { ArtistId = "fa1", PhotoUrl = "https://x.com/alice/status/3", ImageUrl = "https://pbs.twimg.com/media/three.jpg", IsSaved = false, CreatedAt = "2026-02-02T10:00:00Z" },
-            new() { ImageUrl = "https://pbs.twimg.com/media/orphan.jpg" }
+            new() { ImageUrl = "https://pbs.twimg.com/media/orphan.jpg" },
+            new() { PhotoUrl = "https://x.com/alice/status/4", ImageUrl = "https://pbs.twimg.com/media/four.jpg", CreatedAt = "2026-02-01T11:00:00Z" }
         ]
     };
 
@@ -102,11 +103,12 @@ public class ImportTests
             History = [new() { ArtistId = "fa1", PhotoUrl = "https://x.com/alice/status/1", ImageUrl = "https://pbs.twimg.com/media/one?format=png&name=orig", SuggestedFileName = "renamed.png", FirstSeenAt = "2030-01-01T00:00:00Z" }]
         });
 
-        Assert.Equal((2, 3, 2, "success"), (first.ImportedArtists, first.ImportedHistoryItems, first.ImportedFolders, first.Status));
+        Assert.Equal((2, 4, 2, "success"), (first.ImportedArtists, first.ImportedHistoryItems, first.ImportedFolders, first.Status));
         Assert.Equal(counts, await CountsAsync(database));
         Assert.Equal(2L, await database.CountAsync("import_jobs", "status = 'success'"));
         Assert.Equal(("fa1", "Alice 2", "2026-01-01T00:00:00.0000000+00:00"), ((string)(await database.ScalarAsync("SELECT artist_id FROM followed_artists WHERE screen_name_lower = 'alice';"))!, (string)(await database.ScalarAsync("SELECT display_name FROM followed_artists WHERE screen_name_lower = 'alice';"))!, (string)(await database.ScalarAsync("SELECT created_at FROM followed_artists WHERE screen_name_lower = 'alice';"))!));
         Assert.Equal(1L, await database.CountAsync("followed_artists", "screen_name_lower = 'dave' AND profile_url = 'https://x.com/dave/status/2'"));
+        Assert.Equal(0L, await database.CountAsync("posts", "artist_id NOT IN (SELECT artist_id FROM followed_artists)"));
         Assert.Equal(1L, await database.CountAsync("posts", "post_url = 'https://x.com/alice/status/1' AND first_seen_at = '2026-02-01T09:00:00.0000000+00:00'"));
         Assert.Equal(1L, await database.CountAsync("media_files", "suggested_file_name = 'renamed.png' AND extension = 'png' AND original_url IS NULL"));
         Assert.Equal(1L, await database.CountAsync("media_files", "media_type = 'video' AND suggested_file_name = 'two.mp4'"));
@@ -114,7 +116,7 @@ public class ImportTests
         Assert.Equal(1L, await database.CountAsync("saved_folders", "is_default = 1 AND folder_path = '/media/saved'"));
         Assert.Equal(1L, await database.CountAsync("saved_folders", "scan_status = 'idle' AND files_found_count = 4"));
         Assert.Equal("/media/saved", await database.ScalarAsync("SELECT download_root FROM workspace_settings;"));
-        Assert.Equal(new[] { (new DateOnly(2026, 2, 1), 2) }, (await database.Repository.GetSavedMediaTimelineAsync(new DateOnly(2026, 1, 1))).Select(p => (p.Date, p.Count)));
+        Assert.Equal(new[] { (new DateOnly(2026, 2, 1), 3) }, (await database.Repository.GetSavedMediaTimelineAsync(new DateOnly(2026, 1, 1))).Select(p => (p.Date, p.Count)));
     }
 
     private static async Task<string> CountsAsync(TestDatabase database)
