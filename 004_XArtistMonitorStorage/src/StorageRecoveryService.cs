@@ -386,11 +386,11 @@ WHERE file_id = @file_id;
             queueCommand.CommandText = """
 UPDATE download_queue
 SET target_local_path = REPLACE(target_local_path, @previous_path, @new_path)
-WHERE target_local_path LIKE @previous_prefix || '%';
+WHERE target_local_path LIKE @previous_prefix || '%' ESCAPE '\';
 """;
             queueCommand.Parameters.AddWithValue("@previous_path", previousPath);
             queueCommand.Parameters.AddWithValue("@new_path", newPath);
-            queueCommand.Parameters.AddWithValue("@previous_prefix", previousPath);
+            queueCommand.Parameters.AddWithValue("@previous_prefix", ToLikePrefix(previousPath));
             queueRelinked += await queueCommand.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
         }
 
@@ -400,11 +400,11 @@ WHERE target_local_path LIKE @previous_prefix || '%';
             folderCommand.CommandText = """
 UPDATE extension_folder_records
 SET last_absolute_dir = REPLACE(last_absolute_dir, @previous_path, @new_path)
-WHERE last_absolute_dir LIKE @previous_prefix || '%';
+WHERE last_absolute_dir LIKE @previous_prefix || '%' ESCAPE '\';
 """;
             folderCommand.Parameters.AddWithValue("@previous_path", previousPath);
             folderCommand.Parameters.AddWithValue("@new_path", newPath);
-            folderCommand.Parameters.AddWithValue("@previous_prefix", previousPath);
+            folderCommand.Parameters.AddWithValue("@previous_prefix", ToLikePrefix(previousPath));
             folderRelinked += await folderCommand.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
         }
 
@@ -444,9 +444,9 @@ LIMIT 1;
         command.CommandText = """
 SELECT file_id, relative_path, local_path, file_size_bytes, sha256
 FROM media_files
-WHERE local_path LIKE @previous_prefix || '%';
+WHERE local_path LIKE @previous_prefix || '%' ESCAPE '\';
 """;
-        command.Parameters.AddWithValue("@previous_prefix", previousPath);
+        command.Parameters.AddWithValue("@previous_prefix", ToLikePrefix(previousPath));
 
         await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
         while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
@@ -514,6 +514,14 @@ WHERE local_path LIKE @previous_prefix || '%';
             return (false, "verification_failed");
         }
     }
+
+    /// <summary>
+    /// The old root as a LIKE prefix: it ends in a separator, so a sibling folder whose name only
+    /// starts with the root's name is not matched, and its '%' and '_' are escaped as plain text.
+    /// </summary>
+    private static string ToLikePrefix(string previousPath)
+        => $"{previousPath.TrimEnd(Path.DirectorySeparatorChar)}{Path.DirectorySeparatorChar}"
+            .Replace(@"\", @"\\").Replace("%", @"\%").Replace("_", @"\_");
 
     private static string BuildRecoveredPath(string oldLocalPath, string previousPath, string newPath)
     {

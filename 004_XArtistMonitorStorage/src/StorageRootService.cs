@@ -224,9 +224,12 @@ public sealed class StorageRootService
             ErrorMessage = message
         };
 
+    /// <summary>
+    /// A drive root keeps its trailing separator after normalising, so it is not doubled here.
+    /// </summary>
     private static bool IsPathWithin(string path, string root)
         => !string.Equals(path, root, StringComparison.OrdinalIgnoreCase)
-            && path.StartsWith($"{root}{Path.DirectorySeparatorChar}", StringComparison.OrdinalIgnoreCase);
+            && path.StartsWith($"{root.TrimEnd(Path.DirectorySeparatorChar)}{Path.DirectorySeparatorChar}", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// Unlike ChangeDefaultRootAsync, this skips ValidatePath, so the overlap and write checks are

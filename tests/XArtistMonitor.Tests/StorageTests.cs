@@ -69,9 +69,10 @@ public class StorageTests
                 "The selected folder is already the default save location.",
                 "The selected folder cannot be inside or above the current save location.",
                 "The selected folder cannot be inside or above the current save location.",
+                "The selected folder cannot be inside or above the current save location.",
                 "The selected path is a file, not a folder."
             },
-            new[] { " ", current + "/", Path.Combine(current, "Sub"), folder, file }.Select(path => StorageRootService.ValidatePath(path, current).ErrorMessage));
+            new[] { " ", current + "/", Path.Combine(current, "Sub"), folder, Path.GetPathRoot(folder)!, file }.Select(path => StorageRootService.ValidatePath(path, current).ErrorMessage));
         var valid = StorageRootService.ValidatePath(Path.Combine(folder, "New"), current);
         Assert.True(valid.IsValid);
         Assert.True(Directory.Exists(valid.NormalizedPath));
@@ -128,6 +129,11 @@ VALUES(@name, @name, @path, 'alice/' || @name, @size, @sha, 'now', 'now');
     {
         var setup = await CreateMovedRootAsync(importNewLocation: true);
         var database = setup.Database;
+        var sibling = Path.Combine(setup.OldRoot + "-2", "alice", "other.jpg");
+        Directory.CreateDirectory(Path.GetDirectoryName(sibling)!);
+        await File.WriteAllTextAsync(sibling, "other");
+        await database.ExecAsync("INSERT INTO media_files(file_id, media_id, local_path, relative_path, created_at, updated_at) VALUES('other', 'other', @path, 'alice/other.jpg', 'now', 'now');", ("@path", sibling));
+        await database.AddQueueAsync("q2", "a1", "queued", "2026-01-01T00:00:00Z", "m2", sibling);
 
         var outcome = await setup.Service.RecoverAsync();
 
@@ -137,7 +143,8 @@ VALUES(@name, @name, @path, 'alice/' || @name, @size, @sha, 'now', 'now');
         Assert.Equal(Path.Combine(setup.NewRoot, "alice", "keep.jpg"), await database.ScalarAsync("SELECT local_path FROM media_files WHERE file_id = 'keep.jpg' AND visibility = 'visible';"));
         Assert.Equal(2L, await database.CountAsync("media_files", $"visibility = 'missing' AND local_path LIKE '{setup.OldRoot}%'"));
         Assert.Equal(1L, await database.CountAsync("file_location_history", "file_id = 'keep.jpg' AND reason = 'storage_root_recovered'"));
-        Assert.Equal(Path.Combine(setup.NewRoot, "alice", "next.jpg"), await database.ScalarAsync("SELECT target_local_path FROM download_queue;"));
+        Assert.Equal(Path.Combine(setup.NewRoot, "alice", "next.jpg"), await database.ScalarAsync("SELECT target_local_path FROM download_queue WHERE queue_id = 'q1';"));
+        Assert.Equal((sibling, sibling), ((string)(await database.ScalarAsync("SELECT local_path FROM media_files WHERE file_id = 'other' AND visibility = 'visible';"))!, (string)(await database.ScalarAsync("SELECT target_local_path FROM download_queue WHERE queue_id = 'q2';"))!));
         var active = (await database.Repository.GetActiveStorageRootAsync())!;
         Assert.Equal((setup.NewRoot, setup.OldRoot), (active.AbsolutePath, active.PreviousAbsolutePath));
         Assert.Equal(1L, await database.CountAsync("storage_roots", "state = 'moved' AND is_active = 0"));
