@@ -450,9 +450,7 @@ ON CONFLICT(screen_name_lower) DO UPDATE SET
 
                             // A known artist keeps its stored id, which the post and media rows
                             // below must refer to.
-                            await using var find = connection.CreateCommand();
-                            find.CommandText = "SELECT artist_id FROM followed_artists WHERE screen_name_lower = @screen_name_lower;";
-                            find.Parameters.AddWithValue("@screen_name_lower", screenName.ToLowerInvariant());
+                            await using var find = CreateCommand(connection, null, "SELECT artist_id FROM followed_artists WHERE screen_name_lower = @screen_name_lower;", ("@screen_name_lower", screenName.ToLowerInvariant()));
                             artistId = (string?)await find.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false);
                         }
                     }
